@@ -68,9 +68,19 @@ public class Table : Dataset
 
     /// <summary>
     /// The rows that the where clause selects, in OID order; a spatial filter with a geometry keeps
-    /// those whose shape intersects it, or lies inside it.
+    /// those whose shape intersects it, or lies inside it. The query runs at the first MoveNext.
     /// </summary>
-    public RowCursor Search(QueryFilter queryFilter)
+    public RowCursor Search(QueryFilter queryFilter) => new(Deferred(() => Query(queryFilter)));
+
+    private static IEnumerable<Row> Deferred(Func<List<Row>> query)
+    {
+        foreach (Row row in query())
+        {
+            yield return row;
+        }
+    }
+
+    private List<Row> Query(QueryFilter queryFilter)
     {
         TableDefinition definition = GetDefinition();
         IReadOnlyList<Field> fields = definition.GetFields();
@@ -114,7 +124,7 @@ public class Table : Dataset
         {
             throw new GeodatabaseException($"search failed: {sql}", e);
         }
-        return new RowCursor(rows);
+        return rows;
     }
 
     /// <summary>
