@@ -65,7 +65,7 @@ public class RowTests : GeodatabaseTest
         Assert.True(Write("TABLE", "Peaks", "SHAPE", MapPointBuilderEx.CreateMapPoint(4, 5, 6)));
         Interface_Geodatabase.Commit();
 
-        Assert.Equal(new[] { "Attribute type Wells.SHAPE mismatch, must be Point" }, Errors);
+        Assert.Equal(new[] { "Attribute type Wells.SHAPE mismatch, must be Point", "Feature Wells geometry not set" }, Errors);
         var wells = ReadAll("Wells");
         Assert.Equal(("Water", "a", "b", null), (wells[0]["GDB_DATASET"], wells[0]["NAME"], wells[1]["NAME"], wells[1]["SHAPE"]));
         var well = (MapPoint)wells[0]["SHAPE"];
@@ -157,7 +157,7 @@ public class RowTests : GeodatabaseTest
         Assert.Null(Interface_Geodatabase.ReadObject("Owners", ""));
         Assert.Null(Interface_Geodatabase.ReadObject("Owners", "NO SUCH COLUMN = 1"));
         Assert.Null(Interface_Geodatabase.ReadObject("Missing", ""));
-        Assert.Equal(new[] { "Feature/Table Missing not defined" }, Errors);
+        Assert.Equal(new[] { "Feature/Table Owners read failure", "Feature/Table Missing not defined" }, Errors.Where(e => e.StartsWith("Feature")));
     }
 
     [Fact]
@@ -197,7 +197,7 @@ public class RowTests : GeodatabaseTest
     {
         Assert.True(Write("TABLE", "Owners", "NAME", "a", "NR", 1, "SINCE", "2020-01-02"));
         Assert.True(Write("TABLE", "Owners", "NAME", "b", "NR", 2, "SINCE", "2021-01-02"));
-        Assert.True(Write("TABLE", "Wells", "NAME", "w", "SHAPE", MapPointBuilderEx.CreateMapPoint(1, 2)));
+        Assert.True(Write("TABLE", "Wells", "NAME", "Well", "SHAPE", MapPointBuilderEx.CreateMapPoint(1, 2)));
         Interface_Geodatabase.Commit();
 
         int cid = Interface_Geodatabase.OpenCursor("SELECT name, nr, since FROM owners WHERE nr > 1");
@@ -214,5 +214,9 @@ public class RowTests : GeodatabaseTest
         Assert.Equal(2, Interface_Geodatabase.FetchRow(2)["n"]);
         Assert.Equal(-1, Interface_Geodatabase.OpenCursor("select x from missing"));
         Assert.Equal("could not open cursor:", Errors.First());
+
+        // Text literals keep their case, and names that hold a keyword stay whole.
+        int selected = Interface_Geodatabase.OpenCursor("SELECT NAME AS Selected FROM Wells WHERE NAME = 'Well'");
+        Assert.Equal("Well", Interface_Geodatabase.FetchRow(selected)?["Selected"]);
     }
 }

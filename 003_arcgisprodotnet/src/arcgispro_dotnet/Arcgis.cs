@@ -66,16 +66,14 @@ namespace arcgispro_dotnet
             {
                 // The 64-bit view of LocalMachine is read first, with CurrentUser as fallback; a
                 // missing key, InstallDir or Version throws with a message naming that registry
-                // value.
-                RegistryKey subKey = Microsoft.Win32.RegistryKey.OpenBaseKey(
+                // value. The keys are released when this block is left.
+                using RegistryKey localMachine = Microsoft.Win32.RegistryKey.OpenBaseKey(
                         Microsoft.Win32.RegistryHive.LocalMachine,
-                        Microsoft.Win32.RegistryView.Registry64).OpenSubKey(keyName);
-                if (subKey == null)
-                {
-                    subKey = Microsoft.Win32.RegistryKey.OpenBaseKey(
+                        Microsoft.Win32.RegistryView.Registry64);
+                using RegistryKey currentUser = Microsoft.Win32.RegistryKey.OpenBaseKey(
                         Microsoft.Win32.RegistryHive.CurrentUser,
-                        Microsoft.Win32.RegistryView.Registry64).OpenSubKey(keyName);
-                }
+                        Microsoft.Win32.RegistryView.Registry64);
+                using RegistryKey subKey = localMachine.OpenSubKey(keyName) ?? currentUser.OpenSubKey(keyName);
 
                 if (subKey == null)
                 {
@@ -162,11 +160,14 @@ namespace arcgispro_dotnet
             }
 
             // The resolver has to be attached before Interface_System.Init so Pro assemblies can
-            // be found in the install folder.
+            // be found in the install folder. A retry after a failed start attaches the handlers
+            // only once.
             var executingDomain = AppDomain.CurrentDomain; // this domain
+            executingDomain.AssemblyResolve -= new ResolveEventHandler(ResolveProAssemblyPath);
             executingDomain.AssemblyResolve += new ResolveEventHandler(ResolveProAssemblyPath);
 
             // Catch unhandled exceptions so .NET doesn't bomb arcgisPro
+            executingDomain.UnhandledException -= new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
             executingDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
 
             try

@@ -9,6 +9,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace arcgispro_dotnet
 {
@@ -48,12 +49,19 @@ namespace arcgispro_dotnet
         /// </summary>
         public static void Terminate()
         {
-            // Closed slots are null and are skipped. After this the list is empty, so ids start
-            // again from 0.
+            // Closed slots are null and are skipped. Pending rows are flushed before the
+            // geodatabase is released. After this the list is empty, so ids start again from 0.
             foreach(GeodatabaseRecord gd in Interface_Geodatabase.Geodatabases)
             {
                 if (gd != null && gd.Geodatabase != null)
                 {
+                    foreach (MyInsertCursor cursor in gd.InsertRowCursor.Values)
+                    {
+                        cursor.InsertRowCursor.Flush();
+                        cursor.InsertRowCursor.Dispose();
+                    }
+                    gd.ReadRowCursor?.Dispose();
+                    gd.CurrentRow?.Dispose();
                     gd.Geodatabase.Dispose();
                     foreach(RowCursor rc in gd.CursorRows)
                     {
@@ -404,7 +412,7 @@ namespace arcgispro_dotnet
                     }
                     else if (SRID.Equals("WGS1984", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        srId_wkid = 32601;
+                        srId_wkid = 4326;
                     }
                     else if (SRID.Equals("WGS1984WebMercatorAuxiliarySphere", StringComparison.InvariantCultureIgnoreCase))
                     {
@@ -651,7 +659,7 @@ namespace arcgispro_dotnet
             }
 
             /* Flush Buffers */
-            Interface_Geodatabase.WriteObjectFlush();
+            Interface_Geodatabase.WriteObjectFlush(force: true);
 
             /* Apply any pending edits */
             TaskUtils.StartQueuedTask(() =>
@@ -740,6 +748,7 @@ namespace arcgispro_dotnet
             {
                 Geodatabases[gdb] = null;
             }
+            CurrentGeodatabase = null;
 
         }
 
@@ -1290,10 +1299,15 @@ namespace arcgispro_dotnet
             TableDescription tableDescription = CreateFields(input);
 
             // For a feature class, input must include a geometry column. CreateFields returns a
-            // FeatureClassDescription only in that case, and otherwise this cast throws.
+            // FeatureClassDescription only in that case, and otherwise the change is refused.
             if (isFeature)
             {
-                FeatureClassDescription fcDescription = (FeatureClassDescription)tableDescription;
+                FeatureClassDescription fcDescription = tableDescription as FeatureClassDescription;
+                if (fcDescription == null)
+                {
+                    Arcgis.C_MSG_DISPLAY_ERROR_C($"Feature {name} geometry not set");
+                    return ok;
+                }
                 if (input.ContainsKey("GDB_DATASET"))
                 {
                     string? dataset = (string)input["GDB_DATASET"];
@@ -1419,8 +1433,7 @@ namespace arcgispro_dotnet
 
             if (isFeature)
             {
-                // Errors while queuing the delete are swallowed. The build below still runs and
-                // reports its own result.
+                // An error while queuing the delete is reported and nothing is built.
                 try
                 {
                     FeatureClass featureClass = CurrentGeodatabase.Features[GetFeatureTableClassName(feature)];
@@ -1440,8 +1453,11 @@ namespace arcgispro_dotnet
                         }
                     }
                 }
-                catch
+                catch (Exception e)
                 {
+                    Arcgis.C_MSG_DISPLAY_ERROR_C($"Feature/Table {feature} can not be deleted");
+                    Arcgis.C_MSG_DISPLAY_ERROR_C(e.ToString());
+                    return ok;
                 }
             }
             else
@@ -1452,8 +1468,11 @@ namespace arcgispro_dotnet
                     TableDescription tableDescription = new TableDescription(table.GetDefinition());
                     CurrentGeodatabase.SchemaBuilder.Delete(tableDescription);
                 }
-                catch
+                catch (Exception e)
                 {
+                    Arcgis.C_MSG_DISPLAY_ERROR_C($"Feature/Table {feature} can not be deleted");
+                    Arcgis.C_MSG_DISPLAY_ERROR_C(e.ToString());
+                    return ok;
                 }
             }
 
@@ -1480,12 +1499,12 @@ namespace arcgispro_dotnet
                 {
                     // Cache and model entries are removed only after a successful build.
                     CurrentGeodatabase.Features.Remove(GetFeatureTableClassName(feature));
-                    ((List<FeatureDefinitionRecord>)CurrentGeodatabase.Model["FeatureClassDefinition"]).RemoveAll(item => item.FeatureClassDefinition.GetName().Equals(feature, StringComparison.InvariantCultureIgnoreCase));
+                    ((List<FeatureDefinitionRecord>)CurrentGeodatabase.Model["FeatureClassDefinition"]).RemoveAll(item => GetFeatureTableClassName(item.FeatureClassDefinition.GetName()) == GetFeatureTableClassName(feature));
                 }
                 else
                 {
                     CurrentGeodatabase.Tables.Remove(GetFeatureTableClassName(feature));
-                    ((List<TableDefinition>)CurrentGeodatabase.Model["TableDefinition"]).RemoveAll(item => item.GetName().Equals(feature, StringComparison.InvariantCultureIgnoreCase));
+                    ((List<TableDefinition>)CurrentGeodatabase.Model["TableDefinition"]).RemoveAll(item => GetFeatureTableClassName(item.GetName()) == GetFeatureTableClassName(feature));
                 }
 
                 ok = true;
@@ -1818,7 +1837,7 @@ namespace arcgispro_dotnet
                 FillRowBuffer(insertCursor, input);
                 if (insertCursor.IsFeature)
                 {
-                    if (insertCursor.RowBuffer.FindField(insertCursor.ShapeField) < 0)
+                    if (insertCursor.RowBuffer[insertCursor.ShapeField] == null)
                     {
                         Arcgis.C_MSG_DISPLAY_ERROR_C($"Feature {feature} geometry not set");
                         if (CurrentGeodatabase.Geomnull)
@@ -2011,6 +2030,7 @@ namespace arcgispro_dotnet
                     ArcGIS.Core.Data.FeatureDataset fd = featureClass.GetFeatureDataset();
                     CurrentGeodatabase.ReadRowCursorName = feature;
                     CurrentGeodatabase.ReadRowCursorDatasetName = fd != null ? fd.GetName() : null;
+                    CurrentGeodatabase.ReadRowCursor?.Dispose();
                     CurrentGeodatabase.ReadRowCursor = featureClass.Search(queryFilter);
                 }
 
@@ -2019,11 +2039,13 @@ namespace arcgispro_dotnet
                 {
                     moved = CurrentGeodatabase.ReadRowCursor.MoveNext();
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    Arcgis.C_MSG_DISPLAY_ERROR_C($"Feature/Table {feature} read failure");
+                    Arcgis.C_MSG_DISPLAY_ERROR_C(e.ToString());
                 }
-                // When the cursor is exhausted, or MoveNext throws, the cursor is disposed and its
-                // state cleared. The next call with any name then starts a fresh search.
+                // When the cursor is exhausted, or MoveNext throws and the failure is reported, the
+                // cursor is disposed and its state cleared. The next call with any name then starts a fresh search.
                 if (!moved)
                 {
                     CurrentGeodatabase.ReadRowCursor.Dispose();
@@ -2065,6 +2087,7 @@ namespace arcgispro_dotnet
                     queryFilter.WhereClause = whereClause;
                     queryFilter.SubFields = "*";
                     CurrentGeodatabase.ReadRowCursorName = feature;
+                    CurrentGeodatabase.ReadRowCursor?.Dispose();
                     CurrentGeodatabase.ReadRowCursor = table.Search(queryFilter);
                 }
                 bool moved = false;
@@ -2072,8 +2095,10 @@ namespace arcgispro_dotnet
                 {
                     moved = CurrentGeodatabase.ReadRowCursor.MoveNext();
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    Arcgis.C_MSG_DISPLAY_ERROR_C($"Feature/Table {feature} read failure");
+                    Arcgis.C_MSG_DISPLAY_ERROR_C(e.ToString());
                 }
                 if (!moved)
                 {
@@ -2225,10 +2250,10 @@ namespace arcgispro_dotnet
             Geodatabase gdb = CurrentGeodatabase.Geodatabase;
 
             QueryDef query = new QueryDef();
-            // The statement is lowercased and split on the keywords select, from and where.
+            // The statement is split on the whole words select, from and where, in any case.
             // Example: "SELECT a,b FROM t WHERE x=1" gives " a,b ", " t " and " x=1" as
             // sub-fields, tables and where clause. Without "where", only the first two are set.
-            string[] parts = statement.ToLower().Split(new string[] { "select", "from", "where" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = Regex.Split(statement, @"\b(?:select|from|where)\b", RegexOptions.IgnoreCase).Where(part => part.Length > 0).ToArray();
             if (parts.Count() > 0)
             {
                 query.SubFields = parts[0];
@@ -2300,7 +2325,7 @@ namespace arcgispro_dotnet
             Dictionary<string, object> ret = null;
 
             // The indexer throws for an id outside the list. The method returns null for a closed
-            // cursor or when no row is left, and a MoveNext exception counts as no row. An
+            // cursor or when no row is left, and for a MoveNext exception, which is reported. An
             // exhausted cursor stays open until CloseCursor.
             if (CurrentGeodatabase == null || CurrentGeodatabase.CursorRows[cid] == null)
             {
@@ -2312,8 +2337,10 @@ namespace arcgispro_dotnet
             {
                 moved = rowCursor.MoveNext();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Arcgis.C_MSG_DISPLAY_ERROR_C($"Fetch error cid: {cid}");
+                Arcgis.C_MSG_DISPLAY_ERROR_C(e.ToString());
             }
             if (!moved)
             {

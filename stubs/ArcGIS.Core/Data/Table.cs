@@ -180,20 +180,27 @@ public sealed class RowBuffer
     }
 
     /// <summary>
-    /// Sets a field, converting the value the way a geodatabase does; a value that does not
-    /// convert, or an unknown field, throws ArgumentException.
+    /// Gets or sets a field; setting converts the value the way a geodatabase does. A value that
+    /// does not convert, or an unknown field, throws ArgumentException.
     /// </summary>
     public object this[string fieldName]
     {
+        get => Values[IndexOf(fieldName)];
         set
         {
-            int index = FindField(fieldName);
-            if (index < 0)
-            {
-                throw new ArgumentException($"field {fieldName} does not exist");
-            }
+            int index = IndexOf(fieldName);
             Values[index] = Convert(fields[index], value);
         }
+    }
+
+    private int IndexOf(string fieldName)
+    {
+        int index = FindField(fieldName);
+        if (index < 0)
+        {
+            throw new ArgumentException($"field {fieldName} does not exist");
+        }
+        return index;
     }
 
     private static object Convert(Field field, object value)
