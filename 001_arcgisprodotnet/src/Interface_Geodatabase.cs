@@ -7,6 +7,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace arcgispro_dotnet
 {
@@ -29,8 +30,16 @@ namespace arcgispro_dotnet
     {
       foreach (GeodatabaseRecord gdbr in Geodatabases)
       {
-        // Slots emptied by Close are null and are skipped here.
+        // Slots emptied by Close are null and are skipped here. Pending rows are flushed before
+        // the geodatabase is released.
         if (gdbr == null || gdbr.Geodatabase == null) { continue; }
+        foreach (var dict_entry in gdbr.InsertRowCursor)
+        {
+          dict_entry.Value.InsertRowCursor.Flush();
+          dict_entry.Value.InsertRowCursor.Dispose();
+        }
+        if (gdbr.ReadRowCursor != null) gdbr.ReadRowCursor.Dispose();
+        if (gdbr.CurrentRow != null) gdbr.CurrentRow.Dispose();
         gdbr.Geodatabase.Dispose();
         foreach (RowCursor rowc in gdbr.CursorRows)
         {
@@ -343,7 +352,7 @@ namespace arcgispro_dotnet
           }
           else if (srid_local.Equals("WGS1984", StringComparison.InvariantCultureIgnoreCase))
           {
-            srid_value = 32601;
+            srid_value = 4326;
           }
           else if (srid_local.Equals("WGS1984WebMercatorAuxiliarySphere", StringComparison.InvariantCultureIgnoreCase))
           {
@@ -554,8 +563,8 @@ namespace arcgispro_dotnet
     }
 
     /// <summary>
-    /// Releases the current geodatabase's handle and cursors and nulls its list slot.
-    /// CurrentGeodatabase itself is not reset.
+    /// Flushes the pending rows, releases the current geodatabase's handle and cursors, nulls its
+    /// list slot and resets CurrentGeodatabase.
     /// </summary>
     public static void Close()
     {
@@ -564,7 +573,7 @@ namespace arcgispro_dotnet
         return;
       }
 
-      WriteObjectFlush();
+      WriteObjectFlush(true);
 
       // pending edits
       CurrentGeodatabase.Geodatabase.ApplyEdits(() => {
@@ -622,6 +631,7 @@ namespace arcgispro_dotnet
         // their positions.
         Geodatabases[removeid] = null;
       }
+      CurrentGeodatabase = null;
 
     }
 
@@ -1127,8 +1137,13 @@ namespace arcgispro_dotnet
       if (isFeatureAlready)
       {
         // For a feature class, input must define a geometry field. Otherwise CreateFields returns
-        // a plain TableDescription and this cast throws.
-        FeatureClassDescription featureClassDescription = (FeatureClassDescription)featureTableDescription;
+        // a plain TableDescription and the change is refused.
+        FeatureClassDescription featureClassDescription = featureTableDescription as FeatureClassDescription;
+        if (featureClassDescription == null)
+        {
+          Arcgis.C_MSG_DISPLAY_ERROR_C(string.Format("Feature {0} geometry not set", tableName));
+          return ok;
+        }
 
         if (input.ContainsKey("GDB_DATASET"))
         {
@@ -1240,8 +1255,11 @@ namespace arcgispro_dotnet
             }
           }
         }
-        catch
+        catch (Exception ex)
         {
+          Arcgis.C_MSG_DISPLAY_ERROR_C(string.Format("Feature/Table {0} can not be deleted", feature));
+          Arcgis.C_MSG_DISPLAY_ERROR_C(ex.Message);
+          return ok;
         }
       }
       else
@@ -1251,8 +1269,11 @@ namespace arcgispro_dotnet
           Table table = CurrentGeodatabase.Tables[GetFeatureTableClassName(feature)];
           CurrentGeodatabase.SchemaBuilder.Delete(new TableDescription(table.GetDefinition()));
         }
-        catch
+        catch (Exception ex)
         {
+          Arcgis.C_MSG_DISPLAY_ERROR_C(string.Format("Feature/Table {0} can not be deleted", feature));
+          Arcgis.C_MSG_DISPLAY_ERROR_C(ex.Message);
+          return ok;
         }
       }
       if (CurrentGeodatabase.SchemaBuilder.Build())
@@ -1260,12 +1281,12 @@ namespace arcgispro_dotnet
         if (isFeature)
         {
           CurrentGeodatabase.Features.Remove(GetFeatureTableClassName(feature));
-          ((List<FeatureDefinitionRecord>)CurrentGeodatabase.Model["FeatureClassDefinition"]).RemoveAll(item => item.FeatureClassDefinition.GetName().Equals(feature, StringComparison.InvariantCultureIgnoreCase));
+          ((List<FeatureDefinitionRecord>)CurrentGeodatabase.Model["FeatureClassDefinition"]).RemoveAll(item => GetFeatureTableClassName(item.FeatureClassDefinition.GetName()) == GetFeatureTableClassName(feature));
         }
         else
         {
           CurrentGeodatabase.Tables.Remove(GetFeatureTableClassName(feature));
-          ((List<TableDefinition>)CurrentGeodatabase.Model["TableDefinition"]).RemoveAll(item => item.GetName().Equals(feature, StringComparison.InvariantCultureIgnoreCase));
+          ((List<TableDefinition>)CurrentGeodatabase.Model["TableDefinition"]).RemoveAll(item => GetFeatureTableClassName(item.GetName()) == GetFeatureTableClassName(feature));
         }
         ok = true;
       }
@@ -1521,7 +1542,7 @@ namespace arcgispro_dotnet
         FillRowBuffer(MyIC, input);
         if (MyIC.IsFeature)
         {
-          if (MyIC.RowBuffer.FindField(MyIC.ShapeField) < 0)
+          if (MyIC.RowBuffer[MyIC.ShapeField] == null)
           {
             Arcgis.C_MSG_DISPLAY_ERROR_C(string.Format("Feature {0} geometry not set", featureOrTableName));
             if (CurrentGeodatabase.Geomnull)
@@ -1702,6 +1723,7 @@ namespace arcgispro_dotnet
           CurrentGeodatabase.ReadRowCursorName = feature;
           CurrentGeodatabase.ReadRowCursorDatasetName = datasetFromFeature != null ? datasetFromFeature.GetName() : null;
           // Non-recycling, so each Current is a separate row object.
+          if (CurrentGeodatabase.ReadRowCursor != null) CurrentGeodatabase.ReadRowCursor.Dispose();
           CurrentGeodatabase.ReadRowCursor = featureClass.Search(SpatialQueryFilter, false);
         }
 
@@ -1710,8 +1732,10 @@ namespace arcgispro_dotnet
         {
           read = CurrentGeodatabase.ReadRowCursor.MoveNext();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+          Arcgis.C_MSG_DISPLAY_ERROR_C(string.Format("Feature/Table {0} read failure", feature));
+          Arcgis.C_MSG_DISPLAY_ERROR_C(ex.Message);
         }
 
         if (!read)
@@ -1749,6 +1773,7 @@ namespace arcgispro_dotnet
             SubFields = "*"
           };
           CurrentGeodatabase.ReadRowCursorName = feature;
+          if (CurrentGeodatabase.ReadRowCursor != null) CurrentGeodatabase.ReadRowCursor.Dispose();
           CurrentGeodatabase.ReadRowCursor = table.Search(QueryFilter, false);
         }
 
@@ -1757,8 +1782,10 @@ namespace arcgispro_dotnet
         {
           read = CurrentGeodatabase.ReadRowCursor.MoveNext();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+          Arcgis.C_MSG_DISPLAY_ERROR_C(string.Format("Feature/Table {0} read failure", feature));
+          Arcgis.C_MSG_DISPLAY_ERROR_C(ex.Message);
         }
 
         if (!read)
@@ -1887,9 +1914,9 @@ namespace arcgispro_dotnet
       Geodatabase gdb = CurrentGeodatabase.Geodatabase;
 
       QueryDef queryDef = new QueryDef();
-      // The whole statement is lowercased, literals included. Keywords are matched as substrings,
-      // so a name containing "from" or "where" also splits.
-      string[] sqlSplit = statement.ToLower().Split(new string[] { "select", "from", "where" }, StringSplitOptions.RemoveEmptyEntries);
+      // The statement is split on the whole words select, from and where, in any case; literals
+      // and names keep their spelling.
+      string[] sqlSplit = Regex.Split(statement, @"\b(?:select|from|where)\b", RegexOptions.IgnoreCase).Where(part => part.Length > 0).ToArray();
       if (sqlSplit.Count() > 0)
       {
         queryDef.SubFields = sqlSplit[0];
@@ -1961,8 +1988,10 @@ namespace arcgispro_dotnet
         {
           read = rowc.MoveNext();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+          Arcgis.C_MSG_DISPLAY_ERROR_C(string.Format("Fetch error cid: {0}", cid));
+          Arcgis.C_MSG_DISPLAY_ERROR_C(ex.Message);
         }
         if (!read)
         {
