@@ -544,7 +544,10 @@ public class ICS_Worker: INotifyPropertyChanged {
 			return false;
 	}
 
-	private async Task DoRun() {
+	/// <summary>
+	/// runs the compiled script; false when the run was aborted
+	/// </summary>
+	private async Task<bool> DoRun() {
 
 		Status = "";
 		InputCount = 0;
@@ -620,6 +623,7 @@ public class ICS_Worker: INotifyPropertyChanged {
 		else {
 			Status = "completed successfully";
 		}
+		return state != 3;
 	}
 
 	private bool next_script_write() {
@@ -653,6 +657,7 @@ public class ICS_Worker: INotifyPropertyChanged {
 		}
 		if (ok == ICS_FALSE) {
 			// With no follow-up list, the method returns false, which ends Run's loop.
+			STRNG_REMOVE(ref filename);
 			STRNG_REMOVE(ref tmp);
 			OBJ_remove_object(ref tmpMap);
 			OBJ_remove_object(ref tmp2Map);
@@ -820,7 +825,10 @@ public class ICS_Worker: INotifyPropertyChanged {
 
 	}
 
-	private void Init() { 
+	/// <summary>
+	/// loads the engine; false, with the reason in Status, when it could not be loaded
+	/// </summary>
+	private bool Init() { 
 		// Each Init unloads any previous engine first. Every compile or run therefore starts with
 		// freshly loaded engine state and callbacks that have to be registered again.
 		Terminate();
@@ -831,7 +839,7 @@ public class ICS_Worker: INotifyPropertyChanged {
 		icsLibrary = LoadLibrary("ics");
 		if (icsLibrary == IntPtr.Zero) {
 			Status = "ics.dll not found or no matching version";
-			return;
+			return false;
 		}
 		// get function reference of all ICS-Function (self-defined delegates) 
 		CLASS_CREATE_METHOD_C = DelegateBuilder<CLASS_CREATE_METHOD_C_delegate>(icsLibrary);
@@ -887,7 +895,7 @@ public class ICS_Worker: INotifyPropertyChanged {
 			ICSPROC_INIT();
 		} catch (Exception) {
 			Status = "ics.dll could not be loaded";
-			return;
+			return false;
 		}
 
 		string[] cmdArgs = Environment.GetCommandLineArgs();
@@ -899,13 +907,15 @@ public class ICS_Worker: INotifyPropertyChanged {
 		log_file = Path.Combine(str.ToString(), @"ics.log");
 		OPTION_SETOPT_C("log", log_file);
 		OPTION_SETOPT_C("environment", "icsw");
+		return true;
 	}
 
 	/// <summary>
 	/// loads ics.dll setup all callbak and call callback for init do other inits
 	/// </summary>
 	public void Startup() {
-		Init();
+		if (!Init())
+			return;
 		StringBuilder value = new(255);
 		// A return value of 0 means the option is missing. Startup then unloads and leaves
 		// ScriptSelectEnabled false, so no script can be chosen.
@@ -1013,7 +1023,8 @@ public class ICS_Worker: INotifyPropertyChanged {
 	/// </summary>
 	/// <param name="filename">filename to compile</param>
 	public void Compile(string filename) {
-		Init();
+		if (!Init())
+			return;
 
 		// reset
 		InputCount = 0;
@@ -1066,7 +1077,8 @@ public class ICS_Worker: INotifyPropertyChanged {
 		string runningScript = mainScript;
 		bool cont;
 		do {
-			Init();
+			if (!Init())
+				break;
 			InputCount = 0;
 			OutputCount = 0;
 			ErrorCount = 0;
@@ -1096,10 +1108,10 @@ public class ICS_Worker: INotifyPropertyChanged {
 				Status = "script compiled with errors, see logfile for details";
 			}
 			else {
-				await DoRun();
+				cont = await DoRun();
 			}
-			// Follow-up scripts are looked up only after a successful compile. A compile error
-			// ends the chain.
+			// Follow-up scripts are looked up only after a successful compile and a run that was
+			// not aborted. A compile error or a Cancel ends the chain.
 			if(cont)
 				cont = next_script_write();
 			
