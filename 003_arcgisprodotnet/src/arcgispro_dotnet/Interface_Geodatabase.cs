@@ -2045,7 +2045,8 @@ namespace arcgispro_dotnet
                     Arcgis.C_MSG_DISPLAY_ERROR_C(e.ToString());
                 }
                 // When the cursor is exhausted, or MoveNext throws and the failure is reported, the
-                // cursor is disposed and its state cleared. The next call with any name then starts a fresh search.
+                // cursor is disposed and its state cleared. The next call with any name then starts
+                // a fresh search.
                 if (!moved)
                 {
                     CurrentGeodatabase.ReadRowCursor.Dispose();
