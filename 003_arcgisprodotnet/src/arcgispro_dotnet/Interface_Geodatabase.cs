@@ -94,7 +94,6 @@ namespace arcgispro_dotnet
                 return ret;
             }
 
-            string? dir = Path.GetDirectoryName(gdb);
             string name = Path.GetFileNameWithoutExtension(gdb);
             string ext = Path.GetExtension(gdb);
             // For enterprise connections, gdb is a comma list: host, instance, database, user,
@@ -797,8 +796,8 @@ namespace arcgispro_dotnet
                         // the last dot therefore share one key. A dataset that fails to open or to
                         // be cached is left out of both the cache and the model, with messages
                         // only under DEBUG.
-                        ArcGIS.Core.Data.Table table = gdb.OpenDataset<global::ArcGIS.Core.Data.Table>(tableDefinition.GetName().ToLowerInvariant());
-                        IReadOnlyList<Field> fields = table.GetDefinition().GetFields();
+                        ArcGIS.Core.Data.Table table = gdb.OpenDataset<Table>(tableDefinition.GetName().ToLowerInvariant());
+                        table.GetDefinition().GetFields();
                         CurrentGeodatabase.Tables.Add(GetFeatureTableClassName(table.GetName()), table);
                         validTableDefinitions.Add(table.GetDefinition());
                     }
@@ -825,7 +824,7 @@ namespace arcgispro_dotnet
                 {
                     try
                     {
-                        featureClass = gdb.OpenDataset<global::ArcGIS.Core.Data.FeatureClass>(featureClassDefinition.GetName().ToLowerInvariant());
+                        featureClass = gdb.OpenDataset<FeatureClass>(featureClassDefinition.GetName().ToLowerInvariant());
                     }
                     catch (Exception e)
                     {
@@ -859,17 +858,15 @@ namespace arcgispro_dotnet
 
                 if (featureClass != null)
                 {
-                    FeatureClass f = featureClass;
-                    
                     TaskUtils.StartQueuedTask(() =>
                     {
                         try
                         {
-                            IReadOnlyList<Field> fields = f.GetDefinition().GetFields();
+                            featureClass.GetDefinition().GetFields();
                             FeatureDefinitionRecord fdefr = new FeatureDefinitionRecord();
-                            fdefr.FeatureClassDefinition = f.GetDefinition();
+                            fdefr.FeatureClassDefinition = featureClass.GetDefinition();
                             fdefr.DatasetName = datasetName;
-                            CurrentGeodatabase.Features.Add(GetFeatureTableClassName(f.GetName()), f);
+                            CurrentGeodatabase.Features.Add(GetFeatureTableClassName(featureClass.GetName()), featureClass);
                             validFeatureClasses.Add(fdefr);
                         }
                         catch (Exception e)
@@ -1002,7 +999,7 @@ namespace arcgispro_dotnet
             string name = (string)input["TABLE"];
             foreach (KeyValuePair<string, object> element in input)
             {
-                string column = (string)element.Key;
+                string column = element.Key;
                 // Every input value must be a string; any other type makes this cast throw.
                 string value = (string)element.Value;
 
@@ -1163,8 +1160,8 @@ namespace arcgispro_dotnet
                     try
                     {
                         /* check if dataset already exists */
-                        using FeatureDatasetDefinition featureDefinition = gdb.GetDefinition<FeatureDatasetDefinition>(dataset);
-                        FeatureDatasetDescription fdDefinition = new FeatureDatasetDescription(featureDefinition);
+                        using FeatureDatasetDefinition datasetDefinition = gdb.GetDefinition<FeatureDatasetDefinition>(dataset);
+                        FeatureDatasetDescription fdDefinition = new FeatureDatasetDescription(datasetDefinition);
                         CurrentGeodatabase.SchemaBuilder.Create(fdDefinition, fcDescription);
                     }
                     catch
@@ -1217,15 +1214,14 @@ namespace arcgispro_dotnet
                     ArcGIS.Core.Data.FeatureClass? featureClass = null;
                     TaskUtils.StartQueuedTask(() =>
                     {
-                        featureClass = gdb.OpenDataset<global::ArcGIS.Core.Data.FeatureClass>(GetFeatureTableClassName(name));
+                        featureClass = gdb.OpenDataset<FeatureClass>(GetFeatureTableClassName(name));
                         return;
                     });
                     if (featureClass != null)
                     {
-                        FeatureClass f = featureClass;
                         TaskUtils.StartQueuedTask(() =>
                         {
-                            IReadOnlyList<Field> fields = f.GetDefinition().GetFields();
+                            featureClass.GetDefinition().GetFields();
                             return;
                         });
                         CurrentGeodatabase.Features.Add(GetFeatureTableClassName(featureClass.GetName()), featureClass);
@@ -1243,15 +1239,14 @@ namespace arcgispro_dotnet
                     ArcGIS.Core.Data.Table? table = null;
                     TaskUtils.StartQueuedTask(() =>
                     {
-                        table = gdb.OpenDataset<global::ArcGIS.Core.Data.Table>(GetFeatureTableClassName(name));
+                        table = gdb.OpenDataset<Table>(GetFeatureTableClassName(name));
                         return;
                     });
                     if (table != null)
                     {
-                        ArcGIS.Core.Data.Table t = table;
                         TaskUtils.StartQueuedTask(() =>
                         {
-                            IReadOnlyList<Field> fields = t.GetDefinition().GetFields();
+                            table.GetDefinition().GetFields();
                             return;
                         });
                         CurrentGeodatabase.Tables.Add(GetFeatureTableClassName(table.GetName()), table);
@@ -1314,7 +1309,7 @@ namespace arcgispro_dotnet
                     try
                     {
                         /* check if dataset already exists */
-                        FeatureDatasetDefinition featureDefinition = gdb.GetDefinition<FeatureDatasetDefinition>(dataset);
+                        gdb.GetDefinition<FeatureDatasetDefinition>(dataset);
                         CurrentGeodatabase.SchemaBuilder.Modify(fcDescription);
                     }
                     catch
@@ -1359,12 +1354,11 @@ namespace arcgispro_dotnet
                     ArcGIS.Core.Data.FeatureClass? featureClass = null;
                     TaskUtils.StartQueuedTask(() =>
                     {
-                        featureClass = gdb.OpenDataset<global::ArcGIS.Core.Data.FeatureClass>(GetFeatureTableClassName(name));
+                        featureClass = gdb.OpenDataset<FeatureClass>(GetFeatureTableClassName(name));
                         return;
                     });
                     if (featureClass != null)
                     {
-                        FeatureClass f = featureClass;
                         // The cached handle is replaced by one opened after the change, and the
                         // model entry with the same name is swapped.
                         CurrentGeodatabase.Features.Remove(GetFeatureTableClassName(name));
@@ -1373,7 +1367,7 @@ namespace arcgispro_dotnet
                         FeatureDefinitionRecord fdefr = new FeatureDefinitionRecord();
                         TaskUtils.StartQueuedTask(() =>
                         {
-                            fdefr.FeatureClassDefinition = f.GetDefinition();
+                            fdefr.FeatureClassDefinition = featureClass.GetDefinition();
                             return;
                         });
                         if (input.ContainsKey("GDB_DATASET"))
@@ -1388,7 +1382,7 @@ namespace arcgispro_dotnet
                     ArcGIS.Core.Data.Table? table = null;
                     TaskUtils.StartQueuedTask(() =>
                     {
-                        table = gdb.OpenDataset<global::ArcGIS.Core.Data.Table>(GetFeatureTableClassName(name));
+                        table = gdb.OpenDataset<Table>(GetFeatureTableClassName(name));
                         return;
                     });
                     if (table != null)
@@ -1515,7 +1509,7 @@ namespace arcgispro_dotnet
 
         /// <summary>
         /// Clear Row-Buffer of unused fields
-        /// Fill in this objects value of the row1
+        /// Fill in this objects value of the row
         /// </summary>
         /// <param name="cursor"></param>
         /// <param name="input"></param>
@@ -1539,7 +1533,7 @@ namespace arcgispro_dotnet
             IReadOnlyList<Field> dataSetFields = cursor.Fields;
             foreach (KeyValuePair<string, object> element in input)
             {
-                string column = (string)element.Key;
+                string column = element.Key;
                 object value = element.Value;
                 // Column names match case-insensitively. Input keys with no matching field, such
                 // as TABLE and GDB_DATASET, are ignored.
@@ -1620,7 +1614,7 @@ namespace arcgispro_dotnet
                     {
                         string shapeFieldName = cursor.ShapeField;
                         GeometryType shapeType = cursor.ShapeType;
-                        global::ArcGIS.Core.Geometry.Geometry geomValue = (global::ArcGIS.Core.Geometry.Geometry)value;
+                        Geometry geomValue = (Geometry)value;
                         // The geometry type must equal the class's shape type exactly, with no
                         // conversion. Example: a point is not accepted for a multipoint class.
                         if (geomValue == null)
@@ -1724,11 +1718,10 @@ namespace arcgispro_dotnet
         /// <summary>
         /// Write object
         /// </summary>
-        /// <param name="inputRef"></param>
+        /// <param name="input"></param>
         /// <returns></returns>
-        public static bool WriteObject(ref Dictionary<string, object> inputRef)
+        public static bool WriteObject(ref Dictionary<string, object> input)
         {
-            Dictionary<string, object> input = inputRef;
             bool ok = false;
 
             if (CurrentGeodatabase == null)
@@ -1986,8 +1979,6 @@ namespace arcgispro_dotnet
                 return output;
             }
 
-            Geodatabase gdb = CurrentGeodatabase.Geodatabase;
-
             /* check if Feature or Table exists */
             bool isFeature = CurrentGeodatabase.Features.ContainsKey(GetFeatureTableClassName(feature));
             bool isTable = CurrentGeodatabase.Tables.ContainsKey(GetFeatureTableClassName(feature));
@@ -2056,16 +2047,16 @@ namespace arcgispro_dotnet
                     return null;
                 }
 
-                using (ArcGIS.Core.Data.Feature feature1 = (ArcGIS.Core.Data.Feature)CurrentGeodatabase.ReadRowCursor.Current)
+                using (ArcGIS.Core.Data.Feature featureRow = (ArcGIS.Core.Data.Feature)CurrentGeodatabase.ReadRowCursor.Current)
                 {
-                    if (feature1 != null)
+                    if (featureRow != null)
                     {
                         // GDB_DATASET holds the feature dataset name, or is empty for a standalone
                         // class.
                         output = new Dictionary<string, object>();
                         output["TABLE"] = feature;
                         output["GDB_DATASET"] = CurrentGeodatabase.ReadRowCursorDatasetName != null ? CurrentGeodatabase.ReadRowCursorDatasetName : "";
-                        ReadRow(feature1, output);
+                        ReadRow(featureRow, output);
                     }
                 }
 
@@ -2109,12 +2100,12 @@ namespace arcgispro_dotnet
                     CurrentGeodatabase.ReadRowCursorDatasetName = "";
                     return null;
                 }
-                using (Row row1 = CurrentGeodatabase.ReadRowCursor.Current)
+                using (Row row = CurrentGeodatabase.ReadRowCursor.Current)
                 {
                     output = new Dictionary<string, object>();
                     output["TABLE"] = feature;
                     output["GDB_DATASET"] = "";
-                    ReadRow(row1, output);
+                    ReadRow(row, output);
                 }
 
             }
