@@ -135,25 +135,25 @@ namespace arcgispro_dotnet
                 return false;
             }
 
-            int _arcgisMayorVersion = 0;
-            int _arcgisMinorVersion = 0;
+            int arcgisMajorVersion = 0;
+            int arcgisMinorVersion = 0;
             // "3.2.1" gives major 3 and minor 2; a version with no dot throws on the second index,
             // leaving minor 0 so it is rejected.
             try
             {
-                _arcgisMayorVersion = Convert.ToInt32(_arcgisProVersion.Split(".")[0]);
-                _arcgisMinorVersion = Convert.ToInt32(_arcgisProVersion.Split(".")[1]);
+                arcgisMajorVersion = Convert.ToInt32(_arcgisProVersion.Split(".")[0]);
+                arcgisMinorVersion = Convert.ToInt32(_arcgisProVersion.Split(".")[1]);
             }
             catch { }
 
             // Only major version 3 with a minor version of at least 1 is accepted, so 3.1 passes
             // and 4.0 fails.
-            if (_arcgisMayorVersion != 3)
+            if (arcgisMajorVersion != 3)
             {
                 C_MSG_DISPLAY_C("ArcGIS Pro > 3.1 is not installed.");
                 return false;
             }
-            if (_arcgisMinorVersion < 1)
+            if (arcgisMinorVersion < 1)
             {
                 C_MSG_DISPLAY_C("ArcGIS Pro > 3.1 is not installed.");
                 return false;
