@@ -199,14 +199,14 @@ namespace arcgispro_dotnet
         bool ok = false;
 
         // "srv" and "db" give "srv/db". When one side is blank, the other is used alone.
-        string gdb_instance2 = gdb_instance + "/" + gdb_database;
+        string gdb_instance_name = gdb_instance + "/" + gdb_database;
         if (String.IsNullOrWhiteSpace(gdb_instance))
         {
-          gdb_instance2 = gdb_database;
+          gdb_instance_name = gdb_database;
         }
         else if (String.IsNullOrWhiteSpace(gdb_database))
         {
-          gdb_instance2 = gdb_instance;
+          gdb_instance_name = gdb_instance;
         }
 
         // Tries PostgreSQL, then SQL Server, then Oracle, and the first one that opens wins.
@@ -215,7 +215,7 @@ namespace arcgispro_dotnet
         DatabaseConnectionProperties gdbconnector = new ArcGIS.Core.Data.DatabaseConnectionProperties(EnterpriseDatabaseType.PostgreSQL)
         {
           AuthenticationMode = ArcGIS.Core.Data.AuthenticationMode.DBMS,
-          Instance = gdb_instance2,
+          Instance = gdb_instance_name,
           Database = gdb_schema,
           User = gdb_user,
           Password = gdb_password,
@@ -240,7 +240,7 @@ namespace arcgispro_dotnet
           gdbconnector = new ArcGIS.Core.Data.DatabaseConnectionProperties(EnterpriseDatabaseType.SQLServer)
           {
             AuthenticationMode = ArcGIS.Core.Data.AuthenticationMode.DBMS,
-            Instance = gdb_instance2,
+            Instance = gdb_instance_name,
             Database = gdb_schema,
             User = gdb_user,
             Password = gdb_password,
@@ -267,7 +267,7 @@ namespace arcgispro_dotnet
           gdbconnector = new ArcGIS.Core.Data.DatabaseConnectionProperties(EnterpriseDatabaseType.Oracle)
           {
             AuthenticationMode = ArcGIS.Core.Data.AuthenticationMode.DBMS,
-            Instance = gdb_instance2,
+            Instance = gdb_instance_name,
             Database = gdb_schema,
             User = gdb_user,
             Password = gdb_password,
@@ -304,12 +304,12 @@ namespace arcgispro_dotnet
 
         // Default spatial reference: unknown (-1) with a 0 to 1,000,000 domain on x, y and z. It
         // stays in place when no SRID is given or the SRID is rejected.
-        using (SpatialReferenceBuilder SpatialReferenceBuilder1 = new SpatialReferenceBuilder(-1))
+        using (SpatialReferenceBuilder spatialReferenceBuilder = new SpatialReferenceBuilder(-1))
         {
-          SpatialReferenceBuilder1.Domain = EnvelopeBuilderEx.CreateEnvelope(new Coordinate3D(0, 0, 0), new Coordinate3D(1000000, 1000000, 1000000), null);
-          SpatialReferenceBuilder1.FalseX = 0;
-          SpatialReferenceBuilder1.FalseY = 0;
-          CurrentGeodatabase.SpatialReference = SpatialReferenceBuilder1.ToSpatialReference();
+          spatialReferenceBuilder.Domain = EnvelopeBuilderEx.CreateEnvelope(new Coordinate3D(0, 0, 0), new Coordinate3D(1000000, 1000000, 1000000), null);
+          spatialReferenceBuilder.FalseX = 0;
+          spatialReferenceBuilder.FalseY = 0;
+          CurrentGeodatabase.SpatialReference = spatialReferenceBuilder.ToSpatialReference();
         }
 
         if (InputParam.ContainsKey("READ_M"))
@@ -371,9 +371,9 @@ namespace arcgispro_dotnet
             {
               // A code the builder rejects lands in the catch and leaves the earlier spatial
               // reference in place.
-              SpatialReferenceBuilder SpatialReferenceBuilder1 = new SpatialReferenceBuilder(srid_value);
-              CurrentGeodatabase.SpatialReference = SpatialReferenceBuilder1.ToSpatialReference();
-                SpatialReferenceBuilder1.Dispose();
+              SpatialReferenceBuilder spatialReferenceBuilder = new SpatialReferenceBuilder(srid_value);
+              CurrentGeodatabase.SpatialReference = spatialReferenceBuilder.ToSpatialReference();
+                spatialReferenceBuilder.Dispose();
               Arcgis.C_MSG_DISPLAY_C($"\nSRID={srid_printable} set to ESRI Spatial Reference System: {CurrentGeodatabase.SpatialReference.Name} {srid_value}\n\n");
             }
             catch
@@ -1150,7 +1150,7 @@ namespace arcgispro_dotnet
           string datasetName = (string)input["GDB_DATASET"];
           try
           {
-            FeatureDatasetDefinition featureDatasetDefinition = gdb.GetDefinition<FeatureDatasetDefinition>(datasetName);
+            gdb.GetDefinition<FeatureDatasetDefinition>(datasetName);
             CurrentGeodatabase.SchemaBuilder.Modify(featureClassDescription);
           }
           catch
@@ -1629,9 +1629,9 @@ namespace arcgispro_dotnet
         FieldType fieldType = field.FieldType;
         if (fieldType == FieldType.SmallInteger || fieldType == FieldType.Integer || fieldType == FieldType.OID)
         {
-          if (int.TryParse(value.ToString(), out int puint))
+          if (int.TryParse(value.ToString(), out int pint))
           {
-            output[keyName] = puint;
+            output[keyName] = pint;
           }
         }
         else if (fieldType == FieldType.Single || fieldType == FieldType.Double)
@@ -1702,20 +1702,20 @@ namespace arcgispro_dotnet
         if (!rowCursorReady)
         {
           FeatureClass featureClass = CurrentGeodatabase.Features[GetFeatureTableClassName(feature)];
-          SpatialQueryFilter SpatialQueryFilter = new SpatialQueryFilter() {
+          SpatialQueryFilter spatialQueryFilter = new SpatialQueryFilter() {
             SubFields = "*",
           };
           if (!string.IsNullOrWhiteSpace(whereClause))
           {
 
-            SpatialQueryFilter.WhereClause = whereClause;
+            spatialQueryFilter.WhereClause = whereClause;
           }
           // The fence set by SetFence/SetFenceMode limits feature classes only. Table searches
           // ignore it.
           if (CurrentGeodatabase.Fence != null)
           {
-            SpatialQueryFilter.FilterGeometry = CurrentGeodatabase.Fence;
-            SpatialQueryFilter.SpatialRelationship = CurrentGeodatabase.FenceMode;
+            spatialQueryFilter.FilterGeometry = CurrentGeodatabase.Fence;
+            spatialQueryFilter.SpatialRelationship = CurrentGeodatabase.FenceMode;
           }
 
           FeatureDataset datasetFromFeature = featureClass.GetFeatureDataset();
@@ -1724,7 +1724,7 @@ namespace arcgispro_dotnet
           CurrentGeodatabase.ReadRowCursorDatasetName = datasetFromFeature != null ? datasetFromFeature.GetName() : null;
           // Non-recycling, so each Current is a separate row object.
           if (CurrentGeodatabase.ReadRowCursor != null) CurrentGeodatabase.ReadRowCursor.Dispose();
-          CurrentGeodatabase.ReadRowCursor = featureClass.Search(SpatialQueryFilter, false);
+          CurrentGeodatabase.ReadRowCursor = featureClass.Search(spatialQueryFilter, false);
         }
 
         bool read = false;
@@ -1768,13 +1768,13 @@ namespace arcgispro_dotnet
         if (!rowCursorReady)
         {
           Table table = CurrentGeodatabase.Tables[GetFeatureTableClassName(feature)];
-          QueryFilter QueryFilter = new QueryFilter() {
+          QueryFilter queryFilter = new QueryFilter() {
             WhereClause = whereClause,
             SubFields = "*"
           };
           CurrentGeodatabase.ReadRowCursorName = feature;
           if (CurrentGeodatabase.ReadRowCursor != null) CurrentGeodatabase.ReadRowCursor.Dispose();
-          CurrentGeodatabase.ReadRowCursor = table.Search(QueryFilter, false);
+          CurrentGeodatabase.ReadRowCursor = table.Search(queryFilter, false);
         }
 
         bool read = false;
@@ -1834,17 +1834,17 @@ namespace arcgispro_dotnet
       if (isFeature)
       {
         FeatureClass featureClass = CurrentGeodatabase.Features[GetFeatureTableClassName(feature)];
-        SpatialQueryFilter SpatialQueryFilter = new SpatialQueryFilter() {
+        SpatialQueryFilter spatialQueryFilter = new SpatialQueryFilter() {
           SubFields = "*"
         };
         if (!string.IsNullOrWhiteSpace(whereClause))
         {
-          SpatialQueryFilter.WhereClause = whereClause;
+          spatialQueryFilter.WhereClause = whereClause;
         }
 
         try
         {
-          featureClass.DeleteRows(SpatialQueryFilter);
+          featureClass.DeleteRows(spatialQueryFilter);
           ok = true;
         }
         catch (Exception ex)
@@ -1856,16 +1856,16 @@ namespace arcgispro_dotnet
       else
       {
         Table table = CurrentGeodatabase.Tables[GetFeatureTableClassName(feature)];
-        QueryFilter QueryFilter = new QueryFilter() {
+        QueryFilter queryFilter = new QueryFilter() {
           SubFields = "*"
         };
         if (!string.IsNullOrWhiteSpace(whereClause))
         {
-          QueryFilter.WhereClause = whereClause;
+          queryFilter.WhereClause = whereClause;
         }
         try
         {
-          table.DeleteRows(QueryFilter);
+          table.DeleteRows(queryFilter);
           ok = true;
         }
         catch (Exception ex)
