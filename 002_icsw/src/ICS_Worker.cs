@@ -632,45 +632,45 @@ public class ICS_Worker: INotifyPropertyChanged {
 
 		STRNG_STRING filename = new();
 		STRNG_STRING tmp = new();
-		nint tmpMap = 0;
-		nint tmp2Map = 0;
-		nint txtRef = 0;
+		nint nextScriptList = 0;
+		nint obj = 0;
+		nint map = 0;
 
 		StringBuilder str = new(1024);
 
 		STRNG_CREATE(ref filename);
 		STRNG_CREATE(ref tmp);
 
-		OBJ_init_objectvar(ref tmpMap);
-		OBJ_init_objectvar(ref tmp2Map);
+		OBJ_init_objectvar(ref nextScriptList);
+		OBJ_init_objectvar(ref obj);
 
 		// GET_NEXT_SCRIPT_LIST pushes a flag and, when the flag is true, a list. The flag must be
 		// popped first.
 		ICSCPU_DO_METHOD_BY_NAME_C("ICS", "GET_NEXT_SCRIPT_LIST");
 		ICSCPU_POPB(ref ok);
 		if (ok == ICS_TRUE) {
-			ICSCPU_POP_OBJ(ref tmpMap);
-			BTYP_reset_read_list(tmpMap);
+			ICSCPU_POP_OBJ(ref nextScriptList);
+			BTYP_reset_read_list(nextScriptList);
 			// This reads the first list entry, which holds the options for the current engine. The
 			// cursor stays after it, so the loop further down writes only the remaining entries.
-			BTYP_read_next_listobj_ref(tmpMap, ref tmp2Map, ref ok);
+			BTYP_read_next_listobj_ref(nextScriptList, ref obj, ref ok);
 		}
 		if (ok == ICS_FALSE) {
 			// With no follow-up list, the method returns false, which ends Run's loop.
 			STRNG_REMOVE(ref filename);
 			STRNG_REMOVE(ref tmp);
-			OBJ_remove_object(ref tmpMap);
-			OBJ_remove_object(ref tmp2Map);
+			OBJ_remove_object(ref nextScriptList);
+			OBJ_remove_object(ref obj);
 			return false;
 		}
 
-		BTYP_read_map(tmp2Map, ref txtRef);
-		MAP_RESET_READ(ref txtRef);
+		BTYP_read_map(obj, ref map);
+		MAP_RESET_READ(ref map);
 		while (true) {
-			MAP_READ_OBJECT(ref txtRef, ref tmp, ref tmp2Map, ref ok);
+			MAP_READ_OBJECT(ref map, ref tmp, ref obj, ref ok);
 			if (ok == ICS_FALSE)
 				break;
-			OPTION_SETOPT_OBJ(tmp, tmp2Map);
+			OPTION_SETOPT_OBJ(tmp, obj);
 		}
 		OPTION_GET_TEMP_DIR_C(str);
 		int file_nr = 0;
@@ -693,26 +693,26 @@ public class ICS_Worker: INotifyPropertyChanged {
 		STRNG_FILL_C(this.Script, ref tmp);
 		TEXTFILE_CREATE(ref textRef, tmp, ref ok);
 		if (ok == ICS_TRUE) {
-			MAP_GET_MAP_BY_NAME_C(ref txtRef, "OPT", ref ok);
+			MAP_GET_MAP_BY_NAME_C(ref map, "OPT", ref ok);
 			if (ok == ICS_TRUE) {
 				// The OPT map is written as the first object of the file. next_script_read relies
 				// on this order: the first object holds options, and each later object describes
 				// one follow-up script.
-				BTYP_create_map(ref tmp2Map, txtRef);
-				TEXTFILE_WRITE_OBJECT(ref textRef, tmp2Map);
+				BTYP_create_map(ref obj, map);
+				TEXTFILE_WRITE_OBJECT(ref textRef, obj);
 			}
 		}
 		while (true) {
-			BTYP_read_next_listobj_ref(tmpMap, ref tmp2Map, ref ok);
+			BTYP_read_next_listobj_ref(nextScriptList, ref obj, ref ok);
 			if (ok == ICS_FALSE)
 				break;
-			TEXTFILE_WRITE_OBJECT(ref textRef, tmp2Map);
+			TEXTFILE_WRITE_OBJECT(ref textRef, obj);
 		}
 		TEXTFILE_CLOSE(ref textRef);
 		STRNG_REMOVE(ref filename);
 		STRNG_REMOVE(ref tmp);
-		OBJ_remove_object(ref tmpMap);
-		OBJ_remove_object(ref tmp2Map);
+		OBJ_remove_object(ref nextScriptList);
+		OBJ_remove_object(ref obj);
 		return true;
 	}
 
@@ -728,49 +728,49 @@ public class ICS_Worker: INotifyPropertyChanged {
 		STRNG_STRING filename = new();
 		STRNG_STRING tmp = new();
 
-		nint tmp2Map = 0;
-		nint txtRef = 0;
+		nint obj = 0;
+		nint map = 0;
 
 		STRNG_CREATE(ref filename);
 		STRNG_CREATE(ref tmp);
 
-		OBJ_init_objectvar(ref tmp2Map);
+		OBJ_init_objectvar(ref obj);
 
 		STRNG_FILL_C(str, ref filename);
 		TEXTFILE_OPEN(ref textRef, filename, ref ok);
 		if (ok == ICS_TRUE) {
-			TEXTFILE_READ_OBJECT(ref textRef, ref tmp2Map, ref ok);
+			TEXTFILE_READ_OBJECT(ref textRef, ref obj, ref ok);
 			if (ok == ICS_TRUE) {
-				BTYP_read_map(tmp2Map, ref txtRef);
-				MAP_RESET_READ(ref txtRef);
+				BTYP_read_map(obj, ref map);
+				MAP_RESET_READ(ref map);
 				while (true) {
-					MAP_READ_OBJECT(ref txtRef, ref tmp, ref tmp2Map, ref ok);
+					MAP_READ_OBJECT(ref map, ref tmp, ref obj, ref ok);
 					if (ok == ICS_FALSE)
 						break;
-					OPTION_SETOPT_OBJ(tmp, tmp2Map);
+					OPTION_SETOPT_OBJ(tmp, obj);
 				}
 			}
 			while (true) {
-				TEXTFILE_READ_OBJECT(ref textRef, ref tmp2Map, ref ok);
+				TEXTFILE_READ_OBJECT(ref textRef, ref obj, ref ok);
 				if (ok == ICS_FALSE)
 					break;
 				int count = 0;
-				BTYP_read_map(tmp2Map, ref txtRef);
-				MAP_RESET_READ(ref txtRef);
+				BTYP_read_map(obj, ref map);
+				MAP_RESET_READ(ref map);
 				while (true) {
-					MAP_READ_OBJECT(ref txtRef, ref tmp, ref tmp2Map, ref ok);
+					MAP_READ_OBJECT(ref map, ref tmp, ref obj, ref ok);
 					if (ok == ICS_FALSE)
 						break;
 					// The first entry of each follow-up object names the next script. Every
 					// further entry is passed on together with its name as an option of that
 					// script.
 					if (count == 0) {
-						ICSCPU_PUSH_OBJ(tmp2Map);
+						ICSCPU_PUSH_OBJ(obj);
 						ICSCPU_DO_METHOD_BY_NAME_C("ICS", "SET_NEXT_SCRIPT");
 					}
 					else {
 						ICSCPU_PUSHS(tmp);
-						ICSCPU_PUSH_OBJ(tmp2Map);
+						ICSCPU_PUSH_OBJ(obj);
 						ICSCPU_DO_METHOD_BY_NAME_C("ICS", "SET_NEXT_SCRIPT_OPTION");
 					}
 					count++;
@@ -783,7 +783,7 @@ public class ICS_Worker: INotifyPropertyChanged {
 		TEXTFILE_REMOVE(filename, ref ok);
 		STRNG_REMOVE(ref filename);
 		STRNG_REMOVE(ref tmp);
-		OBJ_remove_object(ref tmp2Map);
+		OBJ_remove_object(ref obj);
 	}
 
 	/// <summary>
@@ -821,7 +821,7 @@ public class ICS_Worker: INotifyPropertyChanged {
 		// path. Other builds load it from the application directory.
 		if (AppContext.BaseDirectory.EndsWith("\\Debug\\"))
 			relativePath = @"..\..\..\..\..\..\..\product\iltools\system\bin";
-		icsLibraryPath = Path.GetFullPath("" + Path.Combine(AppContext.BaseDirectory, relativePath));
+		icsLibraryPath = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, relativePath));
 
 	}
 
@@ -917,9 +917,9 @@ public class ICS_Worker: INotifyPropertyChanged {
 		if (!Init())
 			return;
 		StringBuilder value = new(255);
-		// A return value of 0 means the option is missing. Startup then unloads and leaves
+		// A return value of ICS_FALSE means the option is missing. Startup then unloads and leaves
 		// ScriptSelectEnabled false, so no script can be chosen.
-		if (OPTION_GETOPT_C("system_dir", value) == 0) {
+		if (OPTION_GETOPT_C("system_dir", value) == ICS_FALSE) {
 			Status = "internal error: option system_dir not defined";
 			Terminate();
 			return;
@@ -927,7 +927,7 @@ public class ICS_Worker: INotifyPropertyChanged {
 		system_dir = value.ToString();
 		value.Clear();
 
-		if (OPTION_GETOPT_C("temp_dir", value) == 0) {
+		if (OPTION_GETOPT_C("temp_dir", value) == ICS_FALSE) {
 			Status = "internal error: option temp_dir not defined";
 			Terminate();
 			return;
@@ -935,7 +935,7 @@ public class ICS_Worker: INotifyPropertyChanged {
 		this.Temp_dir = value.ToString();
 		value.Clear();
 
-		if (OPTION_GETOPT_C("user_dir", value) == 0) {
+		if (OPTION_GETOPT_C("user_dir", value) == ICS_FALSE) {
 			Status = "internal error: option user_dir not defined";
 			Terminate();
 			return;
@@ -943,7 +943,7 @@ public class ICS_Worker: INotifyPropertyChanged {
 		user_dir = value.ToString();
 		value.Clear();
 
-		if (OPTION_GETOPT_C("root_dir", value) == 0) {
+		if (OPTION_GETOPT_C("root_dir", value) == ICS_FALSE) {
 			Status = "internal error: option root_dir not defined";
 			Terminate();
 			return;
@@ -954,7 +954,7 @@ public class ICS_Worker: INotifyPropertyChanged {
 		ScriptSelectEnabled = true;
 
 		value.Clear();
-		if (OPTION_GETOPT_C("script", value) == 1) {
+		if (OPTION_GETOPT_C("script", value) == ICS_TRUE) {
 			string str = value.ToString();
 			// A leading backslash is stripped because Path.Combine discards the directory when the
 			// second part is rooted.
@@ -977,7 +977,7 @@ public class ICS_Worker: INotifyPropertyChanged {
 		}
 		
 		value.Clear();
-		if (OPTION_GETOPT_C("editor", value) == 1) {
+		if (OPTION_GETOPT_C("editor", value) == ICS_TRUE) {
 			var editor = value.ToString();
 			if (!String.IsNullOrWhiteSpace(editor))
 				ics_editor = editor; 
@@ -1003,7 +1003,6 @@ public class ICS_Worker: INotifyPropertyChanged {
 		// The module is found by file name, case-insensitively. This does nothing when ics.dll is
 		// not loaded, which is the case on the first Init.
 		foreach (ProcessModule mod in Process.GetCurrentProcess().Modules) {
-			string tmp = Path.GetDirectoryName(mod.FileName);
 			if (mod.ModuleName.ToLower().Equals("ics.dll")) {
 				Trace.WriteLine("ICSPROC_TERMINATE");
 				ICSPROC_TERMINATE();
@@ -1043,8 +1042,7 @@ public class ICS_Worker: INotifyPropertyChanged {
 		Script = filename;
 		// The option receives a lower-cased path, while the Script property keeps the original
 		// spelling for display.
-		string script = filename.ToLower();
-		OPTION_SETOPT_C("script", script);
+		OPTION_SETOPT_C("script", filename.ToLower());
 
 		uint ok = 0;
 		// The script's MESSAGE.DISPLAY is looked up so display_error can forward to it. If the
